@@ -32,11 +32,10 @@ internal sealed class AssetVault
         Dir = dir;
         Directory.CreateDirectory(dir);
         _game = new Uri(gameUrl);
-        var handler = new SocketsHttpHandler
+        var handler = new HttpClientHandler
         {
             MaxConnectionsPerServer = 12,
-            AutomaticDecompression = DecompressionMethods.All,
-            PooledConnectionLifetime = TimeSpan.FromMinutes(10),
+            AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate,
             UseCookies = false
         };
         _http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(40) };
@@ -107,7 +106,7 @@ internal sealed class AssetVault
             using var aes = new AesGcm(key32, 16);
             aes.Encrypt(nonce, pt, ct, tag, Encoding.UTF8.GetBytes(key));
         }
-        finally { Array.Clear(key32); }
+        finally { Array.Clear(key32, 0, key32.Length); }
 
         var file = new byte[32 + ct.Length];
         Buffer.BlockCopy(Magic, 0, file, 0, 4);
@@ -131,12 +130,12 @@ internal sealed class AssetVault
                         pt, Encoding.UTF8.GetBytes(key));
         }
         catch { return null; }   // tampered / wrong key / wrong AAD → miss
-        finally { Array.Clear(key32); }
+        finally { Array.Clear(key32, 0, key32.Length); }
 
         var ctLen = pt[0];
         if (1 + ctLen > pt.Length) return null;
         var ct = Encoding.ASCII.GetString(pt, 1, ctLen);
-        return new Entry(ct, pt[(1 + ctLen)..]);
+        return new Entry(ct, pt.AsSpan(1 + ctLen).ToArray());
     }
 
     public Entry? Read(string key)
@@ -196,7 +195,7 @@ internal sealed class AssetVault
             FetchAsync(url, k).ContinueWith(t =>
             {
                 _inflight.TryRemove(k, out _);
-                return t.IsCompletedSuccessfully ? t.Result : null;
+                return t.Status == TaskStatus.RanToCompletion ? t.Result : null;
             }));
     }
 
