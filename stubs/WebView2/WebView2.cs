@@ -10,7 +10,11 @@ namespace Microsoft.Web.WebView2.WinForms;
 /// <summary>The game view: shows what its CoreWebView2 loaded, as plain text.</summary>
 public class WebView2 : Label
 {
-    public WebView2() => ForeColor = Color.Gainsboro;
+    public WebView2()
+    {
+        ForeColor = Color.Gainsboro;
+        UseMnemonic = false;
+    }
 
     public Color DefaultBackgroundColor { get => BackColor; set => BackColor = value; }
 
