@@ -86,7 +86,7 @@ public sealed class CoreWebView2
             response = await GetAsync(url);
             html = await response.Content.ReadAsStringAsync();
         }
-        catch (HttpRequestException)
+        catch (Exception)   // no connection, or no answer in time
         {
             if (navigation == _navigation) Complete(false);
             return;
@@ -129,7 +129,7 @@ public sealed class CoreWebView2
             using var response = await GetAsync(url);
             return url + "  ← origin " + (int)response.StatusCode;
         }
-        catch (HttpRequestException ex) { return url + "  ← origin failed: " + ex.Message; }
+        catch (Exception ex) { return url + "  ← origin failed: " + ex.Message; }
     }
 
     async Task<HttpResponseMessage> GetAsync(Uri url)

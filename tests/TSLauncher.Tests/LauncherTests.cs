@@ -36,13 +36,14 @@ public class LauncherTests
         var vault = new AssetVault(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "TSAmOnline", "vault"), server.Url);
 
-        using var form = new MainForm(new LauncherConfig { GameUrl = server.Url, WebUrl = server.Url }, new PlayTicket("tok", 0));
+        var form = new MainForm(new LauncherConfig { GameUrl = server.Url, WebUrl = server.Url }, new PlayTicket("tok", 0));
         form.Show();
         for (int i = 0; i < 300 && !vault.Has("S:" + art.TrimStart('/')); i++)
         {
             Application.DoEvents();
             Thread.Sleep(50);
         }
+        form.Close();
         Assert.True(server.Saw("/?playtoken=tok"));
         Assert.True(vault.Has("S:" + art.TrimStart('/')));
     }
