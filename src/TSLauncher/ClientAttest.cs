@@ -11,9 +11,9 @@ namespace TSLauncher;
 internal static class ClientAttest
 {
     const int Ver = 1;
-    // Placeholder key shares.
-    static readonly int[] _keyShareA = new int[32];
-    static readonly int[] _keyShareB = new int[32];
+    // Key shares: the AttestKey setting (hex, the game server's key) and a zero share.
+    static readonly int[] _keyShareA = Array.ConvertAll(Convert.FromHexString(LauncherConfig.Load().AttestKey), b => (int)b);
+    static readonly int[] _keyShareB = new int[_keyShareA.Length];
 
     static byte[] Key()
     {

@@ -18,6 +18,7 @@ public sealed class LauncherConfig
     public bool MultiInstance { get; set; }
     public bool AllowDevTools { get; set; }
     public bool StartFullscreen { get; set; }
+    public string AttestKey { get; set; } = "";
 
     /// <summary>Host of WebUrl, where the web site's play.php signs players in.</summary>
     public string WebHost => Uri.TryCreate(WebUrl, UriKind.Absolute, out var u) ? u.Host : "";

@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
@@ -5,6 +7,10 @@ namespace TSLauncher.Tests;
 
 public class LauncherTests
 {
+    // Whichever test here first builds a token, ClientAttest reads this key.
+    public LauncherTests() => File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "launcher.json"),
+        "{\"AttestKey\":\"" + string.Concat(Enumerable.Repeat("07", 32)) + "\"}");
+
     [Fact]
     public void LoadReadsLauncherJsonBesideTheExe()
     {
@@ -23,7 +29,11 @@ public class LauncherTests
         Assert.Null(Environment.GetEnvironmentVariable("WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS"));
         var token = ClientAttest.Token();
         Assert.Matches(@"^1\.[0-9a-f]{16}\.\d+\.\d+\.[0-9a-f]{32}$", token);
-        Assert.NotEqual(0, int.Parse(token.Split('.')[3]) & Integrity.BrowserArgs);
+        var p = token.Split('.');
+        Assert.NotEqual(0, int.Parse(p[3]) & Integrity.BrowserArgs);
+        using var hm = new HMACSHA256(Enumerable.Repeat((byte)7, 32).ToArray());
+        var mac = BitConverter.ToString(hm.ComputeHash(Encoding.ASCII.GetBytes($"1|{p[1]}|{p[2]}|{p[3]}")));
+        Assert.Equal(mac.Replace("-", "").ToLowerInvariant().Substring(0, 32), p[4]);
     }
 
     [Fact]
