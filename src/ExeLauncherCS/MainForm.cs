@@ -20,7 +20,7 @@ public sealed class MainForm : Form
     private readonly WebView2 _web = new WebView2();
     private readonly GoogleLoginRelay _relay = new GoogleLoginRelay();
     private readonly Label _status = new Label();
-    private System.Windows.Forms.FormWindowState _prevState;
+    private FormWindowState _prevState;
     private bool _fullscreen;
     private readonly PlayTicket? _boot;
     private FileSystemWatcher? _handoff;
@@ -252,7 +252,7 @@ public sealed class MainForm : Form
                 try
                 {
                     var cookies = await core.CookieManager.GetCookiesAsync(g);
-                    string? tier = System.Linq.Enumerable.FirstOrDefault(cookies, c2 => c2.Name == "asset_tier")?.Value;
+                    string? tier = cookies.FirstOrDefault(c => c.Name == "asset_tier")?.Value;
                     if (tier == "hd" || tier == "native") v.Tier = tier;
                 }
                 catch { }
@@ -260,7 +260,7 @@ public sealed class MainForm : Form
             _ = Task.Run(async () =>
             {
                 await new PackSync(v, _cfg.WebUrl, ShowTitleNote)
-                    .RunAsync(System.Threading.CancellationToken.None);
+                    .RunAsync(CancellationToken.None);
             });
         }
         catch { }
@@ -473,8 +473,8 @@ public sealed class MainForm : Form
     {
         try
         {
-            if (WindowState == System.Windows.Forms.FormWindowState.Minimized)
-                WindowState = _fullscreen ? System.Windows.Forms.FormWindowState.Maximized : System.Windows.Forms.FormWindowState.Normal;
+            if (WindowState == FormWindowState.Minimized)
+                WindowState = _fullscreen ? FormWindowState.Maximized : FormWindowState.Normal;
             Activate();
             BringToFront();
         }
@@ -525,8 +525,8 @@ public sealed class MainForm : Form
             // สลับเป็น Normal ก่อนแล้วค่อย Maximize ใหม่ ให้หน้าต่างไร้ขอบคลุมทั้งจอ
             _prevState = WindowState;
             FormBorderStyle = FormBorderStyle.None;
-            WindowState = System.Windows.Forms.FormWindowState.Normal;
-            WindowState = System.Windows.Forms.FormWindowState.Maximized;
+            WindowState = FormWindowState.Normal;
+            WindowState = FormWindowState.Maximized;
         }
         else
         {
