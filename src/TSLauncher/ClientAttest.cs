@@ -6,7 +6,7 @@ namespace TSLauncher;
 
 /// <summary>
 /// Client-attestation token: HMAC-SHA256 over a canonical string that encodes
-/// (v, this exe's own hash, integrity flags, minute).
+/// (v, this exe's own hash, minute, integrity flags).
 /// </summary>
 internal static class ClientAttest
 {
