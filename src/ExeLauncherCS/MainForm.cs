@@ -375,8 +375,8 @@ public sealed class MainForm : Form
             uri.AbsolutePath.EndsWith("play.php", StringComparison.OrdinalIgnoreCase))
         {
             int port = _relay.IsRunning ? _relay.Port : _relay.Start();
-            string extra = string.IsNullOrEmpty(uri.Query) ? "?" : "&";
-            url = uri + extra + "ret=" + port;
+            string sep = string.IsNullOrEmpty(uri.Query) ? "?" : "&";
+            url = uri + sep + "ret=" + port;
             SetStatus("กำลังรอยืนยัน Gmail ในเบราว์เซอร์...\n\n" +
                       "ถ้าเบราว์เซอร์ไม่เปิดขึ้นมา ให้เปิดเองที่\n" + url);
         }

@@ -93,7 +93,7 @@ public sealed class AccountLock : IDisposable
             string[] parts = File.ReadAllText(marker)
                 .Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length < 2) return false;
-            if (!int.TryParse(parts[0], out int pid) || !long.TryParse(parts[1], out long hl))
+            if (!int.TryParse(parts[0], out int pid) || !long.TryParse(parts[1], out long hwnd))
                 return false;
 
             try
@@ -103,7 +103,7 @@ public sealed class AccountLock : IDisposable
             }
             catch { return false; }
 
-            var h = new IntPtr(hl);
+            var h = new IntPtr(hwnd);
             if (!IsWindow(h)) return false;
             if (IsIconic(h)) ShowWindow(h, SW_RESTORE);
             SwitchToThisWindow(h, true);

@@ -134,8 +134,8 @@ internal sealed class AssetVault
 
         var ctLen = pt[0];
         if (1 + ctLen > pt.Length) return null;
-        var ct = Encoding.ASCII.GetString(pt, 1, ctLen);
-        return new Entry(ct, pt.AsSpan(1 + ctLen).ToArray());
+        var ctype = Encoding.ASCII.GetString(pt, 1, ctLen);
+        return new Entry(ctype, pt.AsSpan(1 + ctLen).ToArray());
     }
 
     public Entry? Read(string key)
@@ -211,9 +211,9 @@ internal sealed class AssetVault
             using var resp = await _http.SendAsync(req).ConfigureAwait(false);
             if (resp.StatusCode != HttpStatusCode.OK) return; // 304: verified current
             var body = await resp.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
-            var nct = resp.Content.Headers.ContentType?.ToString() ?? ctype;
-            var nep = resp.Headers.ETag?.ToString() ?? "";
-            if (body.Length != 0) WriteBlob(key, Seal(key, JoinMeta(nct, nep), body));
+            var newCtype = resp.Content.Headers.ContentType?.ToString() ?? ctype;
+            var newEtag = resp.Headers.ETag?.ToString() ?? "";
+            if (body.Length != 0) WriteBlob(key, Seal(key, JoinMeta(newCtype, newEtag), body));
         }
         catch { }
     }
